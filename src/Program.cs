@@ -4,9 +4,12 @@ using System.Text.Json;
 namespace Spectre;
 internal class MyClassCS
 {
+    // Holds every Watcher for the life of the program, so the garbage collector leaves them running.
+    private static List<Watcher> watchers = new List<Watcher>();
+
     private static void Main()
     {
-        string spectreExecFolder = @"C:\Program Files (x86)\Spectre\";
+        string spectreExecFolder = AppContext.BaseDirectory;
         ConfigFile? configJsonFile = JsonSerializer.Deserialize<ConfigFile>(File.ReadAllText(spectreExecFolder + "config.json"));
         string pid_file_path = spectreExecFolder + @"pid.txt";
 
@@ -50,10 +53,15 @@ internal class MyClassCS
                     {
                         wasFolderCreated = true;
                         // The constructor still copies the folder into a new timestamped backup,
-                        // but this watcher is given the stored backupFolder and decoy name
-                        // instead.
+                        // but the stored backupFolder and decoy name replace its own.
                         SecurityFolder securityFolder = new SecurityFolder(folder, backupFolderPath, security_folders_json);
+                        securityFolder.file = securityFolderObj.file;
+                        securityFolder.extension = securityFolderObj.extension;
+                        securityFolder.fullFileName = securityFolderObj.fullFileName;
+                        securityFolder.backupFolder = securityFolderObj.backupFolder;
+                        new_securityFolders.Add(securityFolder);
                         Watcher watcherSecurityFolder = new Watcher(folder, securityFolderObj.fullFileName, securityFolderObj.backupFolder, securityFolder);
+                        watchers.Add(watcherSecurityFolder);
                     }
                 }
                 if (!wasFolderCreated)
@@ -64,6 +72,7 @@ internal class MyClassCS
                     // The decoy is planted before its watcher starts.
                     securityFolder.createNewGhostFile();
                     Watcher watcherSecurityFolder = new Watcher(folder, securityFolder.fullFileName, securityFolder.backupFolder, securityFolder);
+                    watchers.Add(watcherSecurityFolder);
                 }
             }
         }
@@ -87,6 +96,8 @@ internal class MyClassCS
         // Watchers only run while Main blocks here; once it returns the process ends and
         // monitoring stops.
         Console.ReadLine();
+        // An empty pid file lets the next start continue.
+        File.WriteAllText(pid_file_path, "");
     }
 
     public static void PrintIp()

@@ -63,7 +63,7 @@ public class SecurityFolder
         string backupsFolder = Path.GetFileName(folderPath);
         // Backup folders are named after the folder plus a timestamp to the second, so each run
         // makes a new backup folder.
-        string backupPath = Path.Combine(backupsDefaultFolder + @"\" + backupsFolder + "-" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
+        string backupPath = Path.Combine(backupsDefaultFolder, backupsFolder + "-" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss"));
         if (!Directory.Exists(backupPath))
         {
             Directory.CreateDirectory(backupPath);
