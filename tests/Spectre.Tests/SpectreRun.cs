@@ -37,7 +37,7 @@ public sealed class SpectreRun : IDisposable
     /// <summary>Starts Spectre and waits until it prompts for Enter or exits.</summary>
     public Instance Start(string? gen0size = null)
     {
-        var info = new ProcessStartInfo("dotnet", Path.Combine(App, "Spectre.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        var info = new ProcessStartInfo("dotnet", new[] { Path.Combine(App, "Spectre.dll") }) { RedirectStandardInput = true, RedirectStandardOutput = true };
         if (gen0size != null)
         {
             info.Environment["DOTNET_GCgen0size"] = gen0size;
