@@ -43,7 +43,7 @@ internal class MyClassCS
         foreach (string folder in allFolders)
         {
             // ignorar a pasta de backups
-            if (folder != backupFolderPath)
+            if (folder != backupFolderPath && !folder.StartsWith(backupFolderPath + Path.DirectorySeparatorChar))
             {
                 bool wasFolderCreated = false;
                 // verifica se a pasta já foi criada

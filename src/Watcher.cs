@@ -11,6 +11,8 @@ public class Watcher
     private string backupFolder;
     private SecurityFolder securityFolder;
     FileSystemWatcher watcher;
+    // Watchers run on threads of their own; one at a time reads and rewrites securityFolders.json.
+    private static object securityFoldersJsonLock = new object();
 
     public Watcher(string folderPath, string fileName, string backupFolder, SecurityFolder securityFolder)
     {
@@ -115,7 +117,7 @@ public class Watcher
         }
     }
 
-    public void RestoreBackup(Boolean isGhostDeleted)
+    public void RestoreBackup(Boolean isGhostDeleted, int retries = 3)
     {
         try
         {
@@ -162,31 +164,41 @@ public class Watcher
             // tracks the returned name.
             fileName = securityFolder.createNewGhostFile();
             string security_folder_json_path = securityFolder.security_folders_json_path;
-            SecurityFolderJsonStructure[] securityFolders = JsonSerializer.Deserialize<SecurityFolderJsonStructure[]>(File.ReadAllText(security_folder_json_path)); 
-            foreach (SecurityFolderJsonStructure folderJsonObj in securityFolders)
+            lock (securityFoldersJsonLock)
             {
-                if (folderJsonObj.folderPath == securityFolder.folderPath)
+                SecurityFolderJsonStructure[] securityFolders = JsonSerializer.Deserialize<SecurityFolderJsonStructure[]>(File.ReadAllText(security_folder_json_path)); 
+                foreach (SecurityFolderJsonStructure folderJsonObj in securityFolders)
                 {
-                    // Generated names contain no dot, so index 0 is the name and index 1 the
-                    // extension, for example "bakoti" and "pdf" from "bakoti.pdf".
-                    string updated_file_name = securityFolder.fullFileName.Split('.')[0];
-                    string updated_extension_name = securityFolder.fullFileName.Split('.')[1];
-                    // The matching entry is updated in place and the whole file is rewritten.
-                    securityFolders[Array.IndexOf(securityFolders, folderJsonObj)].fullFileName = securityFolder.fullFileName;
-                    securityFolders[Array.IndexOf(securityFolders, folderJsonObj)].file = updated_file_name;
-                    securityFolders[Array.IndexOf(securityFolders, folderJsonObj)].extension = updated_extension_name;
+                    if (folderJsonObj.folderPath == securityFolder.folderPath)
+                    {
+                        // Generated names contain no dot, so index 0 is the name and index 1 the
+                        // extension, for example "bakoti" and "pdf" from "bakoti.pdf".
+                        string updated_file_name = securityFolder.fullFileName.Split('.')[0];
+                        string updated_extension_name = securityFolder.fullFileName.Split('.')[1];
+                        // The matching entry is updated in place and the whole file is rewritten.
+                        securityFolders[Array.IndexOf(securityFolders, folderJsonObj)].fullFileName = securityFolder.fullFileName;
+                        securityFolders[Array.IndexOf(securityFolders, folderJsonObj)].file = updated_file_name;
+                        securityFolders[Array.IndexOf(securityFolders, folderJsonObj)].extension = updated_extension_name;
 
-                    string json_serialized_folders = JsonSerializer.Serialize(securityFolders);
-                    File.WriteAllText(security_folder_json_path, json_serialized_folders);
+                        string json_serialized_folders = JsonSerializer.Serialize(securityFolders);
+                        File.WriteAllText(security_folder_json_path, json_serialized_folders);
+                    }
                 }
             }
-            // Events are re-enabled only after a restore completes without an exception.
+            // Events are re-enabled once a restore completes, or after its last failed try.
             watcher.EnableRaisingEvents = true;
         }
         catch (Exception e)
         {
             Console.WriteLine("Erro ao restaurar backup!");
-            RestoreBackup(isGhostDeleted);
+            if (retries > 0)
+            {
+                RestoreBackup(isGhostDeleted, retries - 1);
+            }
+            else
+            {
+                watcher.EnableRaisingEvents = true;
+            }
             Console.WriteLine(e.Message);
         }
     }

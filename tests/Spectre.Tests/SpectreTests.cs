@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Xunit;
 
 namespace Spectre.Tests;
@@ -7,12 +8,15 @@ public class SpectreTests
     [Fact]
     public void FirstStartGuardsEveryFolderOfTheTree()
     {
-        using var run = new SpectreRun("docs", "docs/inner");
+        // two folders of one name, and BKPs inside the tree with a backup from an earlier run
+        using var run = new SpectreRun("docs", "docs/inner", "other/docs", "BKPs/docs-2026-01-01 00-00-00");
+        File.WriteAllText(Path.Combine(run.App, "config.json"), JsonSerializer.Serialize(new { backupsRootFolder = run.Tree + "/", start_folder_recursive_path = run.Tree }));
         var spectre = run.Start();
-        foreach (string folder in new[] { "docs", "docs/inner" })
+        Assert.DoesNotContain("docs-2026-01-01", File.ReadAllText(Path.Combine(run.App, "securityFolders.json")));
+        foreach (string folder in new[] { "docs", "docs/inner", "other/docs" })
         {
             var entry = run.Entry(folder);
-            Assert.Equal(Path.Combine(run.Root, "BKPs"), Path.GetDirectoryName(entry["backupFolder"]));
+            Assert.Equal(Path.Combine(run.Tree, "BKPs"), Path.GetDirectoryName(entry["backupFolder"]));
             Assert.StartsWith(Path.GetFileName(folder) + "-", Path.GetFileName(entry["backupFolder"]));
             // top-level files only
             Assert.Equal(new[] { "file.txt" }, Directory.GetFiles(entry["backupFolder"]).Select(Path.GetFileName));
@@ -43,8 +47,6 @@ public class SpectreTests
         using var run = new SpectreRun("docs");
         run.Start().End();
         var stored = run.Entry("docs");
-        // backup folders are named to the second
-        Thread.Sleep(1000);
         var spectre = run.Start();
         var entry = run.Entry("docs");
         Assert.Equal(stored["fullFileName"], entry["fullFileName"]);
@@ -109,6 +111,14 @@ public class SpectreTests
         Directory.Delete(run.Entry("docs")["backupFolder"], true);
         File.Delete(decoy);
         SpectreRun.Until(() => spectre.Output.Contains("Diretório de Backup não encontrado") && File.Exists(decoy));
+
+        // with securityFolders.json gone every try fails: the error is printed and the watcher goes on
+        string json = Path.Combine(run.App, "securityFolders.json");
+        File.Delete(json);
+        File.Delete(decoy);
+        SpectreRun.Until(() => spectre.Output.Contains(json) && File.Exists(decoy));
+        File.Delete(decoy);
+        SpectreRun.Until(() => File.Exists(decoy));
         spectre.End();
     }
 
