@@ -69,10 +69,7 @@ public class SecurityFolder
         {
             backupPath = Path.Combine(backupsDefaultFolder, backupName + " (" + i + ")");
         }
-        if (!Directory.Exists(backupPath))
-        {
-            Directory.CreateDirectory(backupPath);
-        }
+        Directory.CreateDirectory(backupPath);
 
         // copy existing files to backup folder
         if (Directory.Exists(backupPath))
