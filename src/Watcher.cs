@@ -64,7 +64,7 @@ public class Watcher
             Console.WriteLine($"Ghost afetado!");
             // A changed decoy is replaced under a new random name, and the old name stops being
             // tracked.
-            RestoreBackup(isGhostDeleted: true);
+            RestoreBackup(isGhostChanged: true);
         }
     }
 
@@ -83,7 +83,7 @@ public class Watcher
             Console.WriteLine($"---------------------");
             Console.WriteLine($"Ghost afetado!");
             Console.WriteLine($"O arquivo Ghost \"{e.Name}\" é um arquivo necessário para o funcionamento do sistema (Spectre)! Por favor, não o modifique!");
-            RestoreBackup(isGhostDeleted: false);
+            RestoreBackup(isGhostChanged: false);
         }
     }
 
@@ -94,7 +94,7 @@ public class Watcher
             Console.WriteLine($"---------------------");
             Console.WriteLine($"Ghost afetado!");
             // A renamed decoy is matched by its old name and re-created under that name.
-            RestoreBackup(isGhostDeleted: false);
+            RestoreBackup(isGhostChanged: false);
         }
         Console.WriteLine("Renamed:");
         Console.WriteLine($"    Old: {e.OldFullPath}");
@@ -117,7 +117,7 @@ public class Watcher
         }
     }
 
-    public void RestoreBackup(Boolean isGhostDeleted, int retries = 3)
+    public void RestoreBackup(Boolean isGhostChanged, int retries = 3)
     {
         try
         {
@@ -153,7 +153,7 @@ public class Watcher
             
             // picks a new ghost name (if necessary), recreates the ghost file
             // and updates the watcher's filename to the ghost file.
-            if (isGhostDeleted)
+            if (isGhostChanged)
             {
                 string newFileName = securityFolder.GenerateRandomGhostName();
                 newFileName = newFileName + '.' + securityFolder.GenerateRandomFileExtension();
@@ -193,7 +193,7 @@ public class Watcher
             Console.WriteLine("Erro ao restaurar backup!");
             if (retries > 0)
             {
-                RestoreBackup(isGhostDeleted, retries - 1);
+                RestoreBackup(isGhostChanged, retries - 1);
             }
             else
             {
