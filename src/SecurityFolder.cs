@@ -60,10 +60,10 @@ public class SecurityFolder
     private string GenerateBackupFolder(string backupsDefaultFolder, string folderPath)
     {
         // create new security folder, called backups, containing the name of the folder + datetime
-        string backupsFolder = Path.GetFileName(folderPath);
+        string folderName = Path.GetFileName(folderPath);
         // Backup folders are named after the folder plus a timestamp to the second, so each run
         // makes a new backup folder; one of the same name made in the same second gets a number.
-        string backupName = backupsFolder + "-" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss");
+        string backupName = folderName + "-" + DateTime.Now.ToString("yyyy-MM-dd HH-mm-ss");
         string backupPath = Path.Combine(backupsDefaultFolder, backupName);
         for (int i = 2; Directory.Exists(backupPath); i++)
         {
