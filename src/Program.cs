@@ -28,8 +28,6 @@ internal class MyClassCS
         // Records this process id so a second start finds a non-empty file and exits.
         File.WriteAllText(pid_file_path, Process.GetCurrentProcess().Id.ToString());
 
-        string backupFolderPath = backupsDefaultFolder;
-
         // get all folders in the root folder
         string[] allFolders = Directory.GetDirectories(start_folder_recursive, "*", SearchOption.AllDirectories);
 
@@ -43,7 +41,7 @@ internal class MyClassCS
         foreach (string folder in allFolders)
         {
             // ignorar a pasta de backups
-            if (folder != backupFolderPath && !folder.StartsWith(backupFolderPath + Path.DirectorySeparatorChar))
+            if (folder != backupsDefaultFolder && !folder.StartsWith(backupsDefaultFolder + Path.DirectorySeparatorChar))
             {
                 bool wasFolderCreated = false;
                 // verifica se a pasta já foi criada
@@ -54,7 +52,7 @@ internal class MyClassCS
                         wasFolderCreated = true;
                         // The constructor still copies the folder into a new timestamped backup,
                         // but the stored backupFolder and decoy name replace its own.
-                        SecurityFolder securityFolder = new SecurityFolder(folder, backupFolderPath, security_folders_json);
+                        SecurityFolder securityFolder = new SecurityFolder(folder, backupsDefaultFolder, security_folders_json);
                         securityFolder.file = securityFolderObj.file;
                         securityFolder.extension = securityFolderObj.extension;
                         securityFolder.fullFileName = securityFolderObj.fullFileName;
@@ -67,7 +65,7 @@ internal class MyClassCS
                 if (!wasFolderCreated)
                 {
                     // criar novo objeto SecurityFolder, gerar random ghost file, criar arquivo ghost, criar backup.
-                    SecurityFolder securityFolder = new SecurityFolder(folder, backupFolderPath, security_folders_json);
+                    SecurityFolder securityFolder = new SecurityFolder(folder, backupsDefaultFolder, security_folders_json);
                     new_securityFolders.Add(securityFolder);
                     // The decoy is planted before its watcher starts.
                     securityFolder.createNewGhostFile();

@@ -100,8 +100,7 @@ public class SecurityFolder
     /// </summary>
     public string createNewGhostFile()
     {
-        string newFileName = fullFileName;
-        string ghostFullPath = Path.Combine(folderPath, newFileName.ToLower());
+        string ghostFullPath = Path.Combine(folderPath, fullFileName.ToLower());
         
         // Create the file
         FileStream fs = File.Create(ghostFullPath);
@@ -110,6 +109,6 @@ public class SecurityFolder
         File.SetAttributes(ghostFullPath, File.GetAttributes(ghostFullPath) | FileAttributes.Hidden);
         fs.Close();
     
-        return newFileName;
+        return fullFileName;
     }
 }
