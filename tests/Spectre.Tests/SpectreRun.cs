@@ -24,7 +24,7 @@ public sealed class SpectreRun : IDisposable
         {
             File.Copy(Path.Combine(AppContext.BaseDirectory, name), Path.Combine(App, name));
         }
-        File.WriteAllText(Path.Combine(App, "config.json"), JsonSerializer.Serialize(new { backupsRootFolder = Root + "/", start_folder_recursive_path = Tree }));
+        WriteConfig(Root + "/");
         File.WriteAllText(Path.Combine(App, "securityFolders.json"), "[]");
         Directory.CreateDirectory(Tree);
         foreach (string folder in folders)
@@ -33,6 +33,10 @@ public sealed class SpectreRun : IDisposable
             File.WriteAllText(Path.Combine(Tree, folder, "file.txt"), "original " + folder);
         }
     }
+
+    /// <summary>Writes config.json: backups under the given root, tree/ guarded.</summary>
+    public void WriteConfig(string backupsRootFolder) =>
+        File.WriteAllText(Path.Combine(App, "config.json"), JsonSerializer.Serialize(new { backupsRootFolder, start_folder_recursive_path = Tree }));
 
     /// <summary>Starts Spectre and waits until it prompts for Enter or exits.</summary>
     public Instance Start(string? gen0size = null)

@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Xunit;
 
 namespace Spectre.Tests;
@@ -10,7 +9,7 @@ public class SpectreTests
     {
         // two folders of one name, and BKPs inside the tree with a backup from an earlier run
         using var run = new SpectreRun("docs", "docs/inner", "other/docs", "BKPs/docs-2026-01-01 00-00-00");
-        File.WriteAllText(Path.Combine(run.App, "config.json"), JsonSerializer.Serialize(new { backupsRootFolder = run.Tree + "/", start_folder_recursive_path = run.Tree }));
+        run.WriteConfig(run.Tree + "/");
         var spectre = run.Start();
         Assert.DoesNotContain("docs-2026-01-01", File.ReadAllText(Path.Combine(run.App, "securityFolders.json")));
         foreach (string folder in new[] { "docs", "docs/inner", "other/docs" })
